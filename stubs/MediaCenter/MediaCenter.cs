@@ -19,7 +19,6 @@ namespace Microsoft.MediaCenter
 
     public enum DialogResult
     {
-        Ok = 1
     }
 
     public delegate void DialogClosedCallback(DialogResult result);
