@@ -1,10 +1,13 @@
 // Does Media Center's part for Splendid, and no more: reads the registration, creates the add-in,
 // calls Initialize and Launch, prints the page opened with its six settings, then takes the Menu
-// page's actions from standard input, one a line. Uninitialize comes when the add-in has closed, or
-// when input has ended and the add-in has not closed itself within 5 s. The optional first argument
-// is a settings file: the Splendid service stand-in is started on it before the add-in.
+// page's actions from standard input, one a line, on the thread that launched it. Uninitialize
+// comes when the add-in has closed, or when input has ended and the add-in has not closed itself
+// within 5 s. The optional first argument is a settings file: the Splendid service stand-in is
+// started on it before the add-in.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -30,27 +33,39 @@ namespace Example
             Console.WriteLine("page {0}: {1}", page.Source, application.AppName);
             for (int n = 0; n < settings.Length; n++)
             {
-                IEnumerable<string> options = settings[n].Options.Cast<string>().Select(o => o == null ? "(none)" : o.TrimEnd('\0'));
+                IEnumerable<string> options = settings[n].Options.Cast<string>().Select(o => o ?? "(none)");
                 Console.WriteLine("{0} {1}: {2} [chosen {3}]", n + 1, settings[n].Description, string.Join(" | ", options), settings[n].ChosenIndex);
             }
 
-            ManualResetEvent inputEnded = new ManualResetEvent(false);
+            BlockingCollection<string> lines = new BlockingCollection<string>();
             Thread input = new Thread(() =>
             {
                 string line;
                 while ((line = Console.ReadLine()) != null)
                 {
-                    Act(application, settings, line.Trim());
+                    lines.Add(line);
                 }
-                inputEnded.Set();
+                lines.CompleteAdding();
             });
             input.IsBackground = true;
             input.Start();
 
+            // This thread is the add-in's application thread: it takes the page's actions and runs
+            // the add-in window's messages, the end of the 3 s wait among them.
             WaitHandle closed = host.ApplicationContext.Closed;
-            if (WaitHandle.WaitAny(new WaitHandle[] { closed, inputEnded }) == 1)
+            Stopwatch sinceInputEnded = new Stopwatch();
+            while (!closed.WaitOne(0) && sinceInputEnded.ElapsedMilliseconds < 5000)
             {
-                closed.WaitOne(5000);
+                System.Windows.Forms.Application.DoEvents();
+                string line;
+                if (lines.TryTake(out line, 20))
+                {
+                    Act(application, settings, line.Trim());
+                }
+                else if (lines.IsCompleted)
+                {
+                    sinceInputEnded.Start();
+                }
             }
             if (host.MediaCenterEnvironment.DialogCaption != null)
             {

@@ -111,8 +111,8 @@ namespace Splendid
             StrCustomer = new string[6];
             timerWaiting.Elapsed += new System.Timers.ElapsedEventHandler(OnTimer);
             // This is a 3 s wait for the service, counted from construction. WndProc stops it on
-            // connect. Otherwise OnTimer shows the notice and closes, on a thread-pool thread
-            // rather than the window thread.
+            // connect. Otherwise OnTimer shows the notice and closes, on the window thread.
+            timerWaiting.SynchronizingObject = this;
             timerWaiting.Interval = 3000;
             timerWaiting.Enabled = true;     
         }
@@ -120,6 +120,8 @@ namespace Splendid
           //Event : TimeOut
         public void OnTimer(object source, System.Timers.ElapsedEventArgs e)
         { 
+            // A connect may have stopped the timer after this event was queued: then it is void.
+            if (!timerWaiting.Enabled) { return; }
             // Disabling the timer here makes it fire only once.
             timerWaiting.Enabled = false; //add one timer to avoid system hang when it can't connect SP
             spApp.DialogShow();
@@ -190,10 +192,8 @@ namespace Splendid
                 }
                 StringBuilder New_Msg = new StringBuilder();
                
-                // Append takes the whole 256-char array, trailing '\0' chars included, so every
-                // stored name is 256 chars long. For example, "Movie" is stored as "Movie"
-                // followed by 251 NULs.
-                New_Msg.Append(m_Msg.StrCust);
+                // Append takes only the x - 12 chars read, so "Movie" is stored as "Movie".
+                New_Msg.Append(m_Msg.StrCust, 0, x - 12);
 
 
                 //--------------------handle for data from sp-
@@ -259,18 +259,18 @@ namespace Splendid
                                    switch (m_Msg.Parameter)
                                    {
                                        case 4: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[0] = New_Msg.ToString(0, 256);
-                                                else StrCustomer[1] = New_Msg.ToString(0, 256);
+                                                if ((int)m_Msg.Value == 0) StrCustomer[0] = New_Msg.ToString();
+                                                else StrCustomer[1] = New_Msg.ToString();
                                              }
                                            break;
                                        case 5: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[2] = New_Msg.ToString(0, 256);
-                                                else StrCustomer[3] = New_Msg.ToString(0, 256);
+                                                if ((int)m_Msg.Value == 0) StrCustomer[2] = New_Msg.ToString();
+                                                else StrCustomer[3] = New_Msg.ToString();
                                               }
                                            break;
                                        case 6: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[4] = New_Msg.ToString(0, 256);
-                                                else StrCustomer[5] = New_Msg.ToString(0, 256);
+                                                if ((int)m_Msg.Value == 0) StrCustomer[4] = New_Msg.ToString();
+                                                else StrCustomer[5] = New_Msg.ToString();
                                               }
                                            break;
                                        default:
@@ -321,7 +321,7 @@ namespace Splendid
         public void SendingMsg(uint p1, uint p2, uint p3, string p4)
         {
 
-            int dataSize = 524;
+            int dataSize = 268;
             IntPtr lpData = Marshal.AllocCoTaskMem(dataSize);
             IntPtr lpCDs = Marshal.AllocCoTaskMem(Marshal.SizeOf(CDs));
 

@@ -28,11 +28,15 @@ namespace Microsoft.MediaCenter
         public string DialogCaption { get; private set; }
         public string DialogText { get; private set; }
 
-        /// <summary>Shows the dialog: keeps its caption and text. Nobody closes it here, so the callback is not called.</summary>
+        /// <summary>The thread the dialog was shown from: the host takes it on the add-in's application thread.</summary>
+        public Thread DialogThread { get; private set; }
+
+        /// <summary>Shows the dialog: keeps its caption, text and thread. Nobody closes it here, so the callback is not called.</summary>
         public void Dialog(string text, string caption, IEnumerable buttons, int timeout, bool cancelOnButtonPress, string imagePath, DialogClosedCallback callback)
         {
             DialogCaption = caption;
             DialogText = text;
+            DialogThread = Thread.CurrentThread;
         }
     }
 }
