@@ -49,7 +49,7 @@ namespace Splendid.Tests
             AddInHost host = new AddInHost();
             IAddInModule addIn = Example.Program.Launch(host);
             Application application = (Application)HistoryOrientedPageSession.CurrentPage.Data["Application"];
-            SpMain spMain = (SpMain)typeof(Application).GetField("mySpMain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(application);
+            SpMain spMain = SpMainOf(application);
 
             // The wait runs out while this thread is busy, so its event waits for this thread.
             Thread.Sleep(3500);
@@ -75,6 +75,12 @@ namespace Splendid.Tests
             Assert.Equal(Menu, HistoryOrientedPageSession.CurrentPage.Source);
             Assert.Same(data, HistoryOrientedPageSession.CurrentPage.Data);
             Assert.Empty(session.History);
+        }
+
+        /// <summary>The window through which application talks to the service.</summary>
+        internal static SpMain SpMainOf(Application application)
+        {
+            return (SpMain)typeof(Application).GetField("mySpMain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(application);
         }
 
         /// <summary>Runs this thread's window messages, as the host's application thread does, until done is set or ms have passed.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.MediaCenter.Hosting;
@@ -31,23 +30,18 @@ namespace Splendid.Tests
             File.Delete(path);
         }
 
-        static string Name(object option)
-        {
-            return option == null ? null : ((string)option).TrimEnd('\0');
-        }
-
         [Fact]
         public void LaunchTakesTheServiceNamesAndValuesAndStaysOpen()
         {
-            Assert.Equal("Portrait", Name(application.InitSPPhoto.Options[3]));
-            Assert.Equal("Landscape", Name(application.InitSPPhoto.Options[4]));
+            Assert.Equal("Portrait", (string)application.InitSPPhoto.Options[3]);
+            Assert.Equal("Landscape", (string)application.InitSPPhoto.Options[4]);
             Assert.Null(application.InitSPVideo.Options[3]);
-            Assert.Equal("Cartoon", Name(application.InitSPVideo.Options[4]));
-            Assert.Equal("Racing", Name(application.InitSPGame.Options[3]));
+            Assert.Equal("Cartoon", (string)application.InitSPVideo.Options[4]);
+            Assert.Equal("Racing", (string)application.InitSPGame.Options[3]);
             Assert.Null(application.InitSPGame.Options[4]);
             Assert.Equal(new[] { 1, 1, 1, 4, 3, 2 }, new[] { application.InitSPPower.ChosenIndex, application.InitSPDemo.ChosenIndex, application.InitSPType.ChosenIndex, application.InitSPPhoto.ChosenIndex, application.InitSPVideo.ChosenIndex, application.InitSPGame.ChosenIndex });
 
-            Assert.False(host.ApplicationContext.Closed.WaitOne(3500));
+            Assert.False(LaunchTests.Pump(host.ApplicationContext.Closed, 3500));
             Assert.Null(host.MediaCenterEnvironment.DialogCaption);
         }
 
@@ -93,8 +87,7 @@ namespace Splendid.Tests
             Assert.Equal(2, application.InitSPVideo.ChosenIndex);
 
             service.SetName(6, 1, "Strategy");
-            SpMain spMain = (SpMain)typeof(Application).GetField("mySpMain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(application);
-            Assert.Equal("Strategy", Name(spMain.StrCustomer[5]));
+            Assert.Equal("Strategy", LaunchTests.SpMainOf(application).StrCustomer[5]);
         }
 
         [Fact]
