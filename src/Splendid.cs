@@ -98,7 +98,7 @@ namespace Splendid
         SPLPMESSAGE2 m_Msg2;
         public uint uCallBack;
         public IntPtr iHandle;
-        public IntPtr HWMD_BROADCAST = new IntPtr(0xffff);
+        public IntPtr HWND_BROADCAST = new IntPtr(0xffff);
         public IntPtr hConnect = new IntPtr(0);
         public string[] StrCustomer;
         private Application spApp;
@@ -190,10 +190,10 @@ namespace Splendid
                     m_Msg.StrCust[j] = (char)m_Msg2.StrCust[x++];
 
                 }
-                StringBuilder New_Msg = new StringBuilder();
+                StringBuilder customName = new StringBuilder();
                
                 // Append takes only the x - 12 chars read, so "Movie" is stored as "Movie".
-                New_Msg.Append(m_Msg.StrCust, 0, x - 12);
+                customName.Append(m_Msg.StrCust, 0, x - 12);
 
 
                 //--------------------handle for data from sp-
@@ -259,18 +259,18 @@ namespace Splendid
                                    switch (m_Msg.Parameter)
                                    {
                                        case 4: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[0] = New_Msg.ToString();
-                                                else StrCustomer[1] = New_Msg.ToString();
+                                                if ((int)m_Msg.Value == 0) StrCustomer[0] = customName.ToString();
+                                                else StrCustomer[1] = customName.ToString();
                                              }
                                            break;
                                        case 5: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[2] = New_Msg.ToString();
-                                                else StrCustomer[3] = New_Msg.ToString();
+                                                if ((int)m_Msg.Value == 0) StrCustomer[2] = customName.ToString();
+                                                else StrCustomer[3] = customName.ToString();
                                               }
                                            break;
                                        case 6: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[4] = New_Msg.ToString();
-                                                else StrCustomer[5] = New_Msg.ToString();
+                                                if ((int)m_Msg.Value == 0) StrCustomer[4] = customName.ToString();
+                                                else StrCustomer[5] = customName.ToString();
                                               }
                                            break;
                                        default:
@@ -300,14 +300,14 @@ namespace Splendid
             uCallBack = RegisterWindowMessage("WM_SPLENDID_BRIRONIX");		// Register private window message
             // LParam 0 announces this window and DestroyMsg sends LParam 1. WndProc reads the same
             // pair from the service as connect and disconnect.
-            SendMessage(HWMD_BROADCAST, uCallBack, this.Handle, (IntPtr)0);
+            SendMessage(HWND_BROADCAST, uCallBack, this.Handle, (IntPtr)0);
 
         }
 
         public void DestroyMsg()
         {
             //Connect : Off
-            SendMessage(HWMD_BROADCAST, uCallBack, this.Handle, (IntPtr)1);
+            SendMessage(HWND_BROADCAST, uCallBack, this.Handle, (IntPtr)1);
 
         }
 

@@ -33,10 +33,10 @@ namespace Splendid
         {
             s_session = new HistoryOrientedPageSession();
           
-            Application Nappp = new Application(s_session, host);
-            Nappp.AppName = this.appName;
+            Application app = new Application(s_session, host);
+            app.AppName = this.appName;
  
-            Nappp.GoToMenu();
+            app.GoToMenu();
 
         }
 
