@@ -259,17 +259,17 @@ namespace Splendid
                                    switch (m_Msg.Parameter)
                                    {
                                        case 4: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[0] = customName.ToString();
+                                                if (m_Msg.Value == 0) StrCustomer[0] = customName.ToString();
                                                 else StrCustomer[1] = customName.ToString();
                                              }
                                            break;
                                        case 5: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[2] = customName.ToString();
+                                                if (m_Msg.Value == 0) StrCustomer[2] = customName.ToString();
                                                 else StrCustomer[3] = customName.ToString();
                                               }
                                            break;
                                        case 6: {
-                                                if ((int)m_Msg.Value == 0) StrCustomer[4] = customName.ToString();
+                                                if (m_Msg.Value == 0) StrCustomer[4] = customName.ToString();
                                                 else StrCustomer[5] = customName.ToString();
                                               }
                                            break;
@@ -464,8 +464,6 @@ public class Application : ModelItem
             int counterButton = -1;
             bool cancelOnButtonPress = true;
             object[] buttons = new object[] { DialogButtons.Ok };
-            string DialogText= Resources.DialogText;
-            string DialogCap= Resources.DialogCap;
 
             // Without a session (parameterless constructor) nothing is shown or closed. The same
             // check guards every call that reaches the service.
@@ -473,7 +471,7 @@ public class Application : ModelItem
             {
                 // CloseApplication follows this call directly, and the callback ignores the
                 // result.
-                MediaCenterEnvironment.Dialog(DialogText, DialogCap, buttons, counterButton, cancelOnButtonPress, null, new DialogClosedCallback(DialogClosedDelegate));
+                MediaCenterEnvironment.Dialog(Resources.DialogText, Resources.DialogCap, buttons, counterButton, cancelOnButtonPress, null, new DialogClosedCallback(DialogClosedDelegate));
          
                 host.ApplicationContext.CloseApplication();
             }
