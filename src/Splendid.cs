@@ -69,7 +69,7 @@ namespace Splendid
         /// These are sent as numbers, so member order is the wire code: GET 0, SET 1, GETOK 2,
         /// SETOK 3, GETName 4, SETName 5.
         /// </summary>
-        private enum SPLPWBEHAVIOR
+        internal enum SPLPWBEHAVIOR
         {
             SPBEHAVIOR_GET,
             SPBEHAVIOR_SET,
@@ -84,7 +84,7 @@ namespace Splendid
         /// <summary>
         /// CloseSP sends value 0 (CANCEL) and SaveSetting sends value 1 (OK).
         /// </summary>
-        private enum SPLPWEVENT
+        internal enum SPLPWEVENT
         {
             SPEVENT_CANCEL,
             SPEVENT_OK
@@ -140,15 +140,15 @@ namespace Splendid
                 if (m.WParam != this.Handle)
                 {
                     //monitor connect (LParam = 0) or disconnect (LParam = 1)
-                    if (m.LParam == new IntPtr(0) && hConnect == new IntPtr(0))
+                    if (m.LParam == (IntPtr)SPLPWCONNECT.CONNECT_ON && hConnect == new IntPtr(0))
                     {
                         // Only the first window to announce itself becomes hConnect. Later
                         // announcements are ignored until a disconnect clears it.
                         timerWaiting.Enabled = false;
                         hConnect = m.WParam;
-                        SendMessage(hConnect, uCallBack, this.Handle, new IntPtr(0));
+                        SendMessage(hConnect, uCallBack, this.Handle, (IntPtr)SPLPWCONNECT.CONNECT_ON);
                     }
-                    else if (m.LParam == new IntPtr(1) && hConnect != new IntPtr(0))
+                    else if (m.LParam == (IntPtr)SPLPWCONNECT.CONNECT_OFF && hConnect != new IntPtr(0))
                     {
                         // A disconnect ends the add-in: DialogShow shows the notice and closes the
                         // application.
@@ -300,14 +300,14 @@ namespace Splendid
             uCallBack = RegisterWindowMessage("WM_SPLENDID_BRIRONIX");		// Register private window message
             // LParam 0 announces this window and DestroyMsg sends LParam 1. WndProc reads the same
             // pair from the service as connect and disconnect.
-            SendMessage(HWND_BROADCAST, uCallBack, this.Handle, (IntPtr)0);
+            SendMessage(HWND_BROADCAST, uCallBack, this.Handle, (IntPtr)SPLPWCONNECT.CONNECT_ON);
 
         }
 
         public void DestroyMsg()
         {
             //Connect : Off
-            SendMessage(HWND_BROADCAST, uCallBack, this.Handle, (IntPtr)1);
+            SendMessage(HWND_BROADCAST, uCallBack, this.Handle, (IntPtr)SPLPWCONNECT.CONNECT_OFF);
 
         }
 
@@ -442,17 +442,17 @@ public class Application : ModelItem
                 mySpMain.InitPrivateMsg();
                 for (i = 4; i < 7; i++)
                 {
-                    mySpMain.SendingMsg(i , 4, 0, "");
-                    mySpMain.SendingMsg(i, 4, 1, "");
+                    mySpMain.SendingMsg(i, (uint)SpMain.SPLPWBEHAVIOR.SPBEHAVIOR_GETName, 0, "");
+                    mySpMain.SendingMsg(i, (uint)SpMain.SPLPWBEHAVIOR.SPBEHAVIOR_GETName, 1, "");
                 }
                 // InitChoice copies StrCustomer into the option lists, so the name requests
-                // (parameters 4 to 6, behavior 4, slots 0 and 1) must go out first. Value requests
-                // (behavior 0) must come after, because an incoming SET writes ChosenIndex on the
+                // (parameters 4 to 6, GETName, slots 0 and 1) must go out first. Value requests
+                // (GET) must come after, because an incoming SET writes ChosenIndex on the
                 // Choice objects that InitChoice creates.
                 InitChoice();
                 for (i = 1; i < 7; i++)
                 {
-                    mySpMain.SendingMsg(i, 0, 0, "");
+                    mySpMain.SendingMsg(i, (uint)SpMain.SPLPWBEHAVIOR.SPBEHAVIOR_GET, 0, "");
                 }
                 session.GoToPage("resx://Splendid/Splendid.Resources/Menu", data);
                
@@ -486,9 +486,9 @@ public class Application : ModelItem
         {
             if (session != null)
             {
-                // Parameter 0, behavior 1 and value 0 (SPEVENT_CANCEL) come first, then the
+                // The CANCEL event (parameter 0, behavior SET) comes first, then the
                 // disconnect broadcast, then the close.
-                mySpMain.SendingMsg(0, 1, 0, "");
+                mySpMain.SendingMsg(0, (uint)SpMain.SPLPWBEHAVIOR.SPBEHAVIOR_SET, (uint)SpMain.SPLPWEVENT.SPEVENT_CANCEL, "");
                 mySpMain.DestroyMsg();
                 host.ApplicationContext.CloseApplication();
                 
@@ -499,8 +499,8 @@ public class Application : ModelItem
         {
             if (session != null)
             {
-                // Same sequence as CloseSP, but with value 1 (SPEVENT_OK).
-                mySpMain.SendingMsg(0, 1, 1, "");
+                // Same sequence as CloseSP, but with the OK event.
+                mySpMain.SendingMsg(0, (uint)SpMain.SPLPWBEHAVIOR.SPBEHAVIOR_SET, (uint)SpMain.SPLPWEVENT.SPEVENT_OK, "");
                 mySpMain.DestroyMsg();
                 host.ApplicationContext.CloseApplication();
             }
